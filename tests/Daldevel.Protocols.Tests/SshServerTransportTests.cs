@@ -52,17 +52,17 @@ public sealed class SshServerTransportTests
     }
 
     [Theory]
-    [InlineData(new byte[] { SshServerTransport.MsgServiceRequest, 0, 0, 0, 0 }, true, "Packet authentication failed")]
-    [InlineData(new byte[] { SshServerTransport.MsgDisconnect, 0, 0, 0, 11, 0, 0, 0, 3, (byte)'b', (byte)'y', (byte)'e', 0, 0, 0, 0 }, false, "The client disconnected: 11 bye")]
-    [InlineData(new byte[] { SshServerTransport.MsgNewKeys }, false, "Key exchange message 21 outside a key exchange")]
-    public async Task ReadMessageRefusesBadPacket(byte[] payload, bool tamper, string message)
+    [InlineData(new byte[] { SshServerTransport.MsgServiceRequest, 0, 0, 0, 0 }, true, typeof(SshServerException), "Packet authentication failed")]
+    [InlineData(new byte[] { SshServerTransport.MsgDisconnect, 0, 0, 0, 11, 0, 0, 0, 3, (byte)'b', (byte)'y', (byte)'e', 0, 0, 0, 0 }, false, typeof(EndOfStreamException), "The client disconnected: 11 bye")]
+    [InlineData(new byte[] { SshServerTransport.MsgNewKeys }, false, typeof(SshServerException), "Key exchange message 21 outside a key exchange")]
+    public async Task ReadMessageRefusesBadPacket(byte[] payload, bool tamper, Type expected, string message)
     {
         using var client = await TestSshClient.ConnectAsync();
         await client.HandshakeAsync();
         Task<byte[]> read = client.Server.ReadMessageAsync(client.Token);
         await client.SendAsync(payload, tamper);
         Exception ex = await Assert.ThrowsAnyAsync<Exception>(() => read);
-        Assert.IsType(payload[0] == SshServerTransport.MsgDisconnect ? typeof(EndOfStreamException) : typeof(SshServerException), ex);
+        Assert.IsType(expected, ex);
         Assert.Equal(message, ex.Message);
     }
 }

@@ -109,8 +109,11 @@ internal sealed class TestSshClient : IDisposable
         SessionId ??= hash;
 
         Assert.Equal(SshServerTransport.MsgNewKeys, (await ReadAsync())[0]);
+        // A rekey replaces the keys of the exchange before, which are disposed here.
+        aesIn?.Dispose();
         (aesIn, nonceIn) = (new AesGcm(Derive(secret, hash, 'D', 32), 16), Derive(secret, hash, 'B', 12));
         await SendAsync([SshServerTransport.MsgNewKeys]);
+        aesOut?.Dispose();
         (aesOut, nonceOut) = (new AesGcm(Derive(secret, hash, 'C', 32), 16), Derive(secret, hash, 'A', 12));
     }
 
