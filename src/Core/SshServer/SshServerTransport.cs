@@ -460,8 +460,8 @@ internal sealed class SshServerTransport : IDisposable
         string clientCipherSc = client.Ascii();
         _ = client.Ascii(); // MACs, both directions
         _ = client.Ascii();
-        string clientServerCompression = client.Ascii();
-        string clientClientCompression = client.Ascii();
+        string clientCompressionCs = client.Ascii();
+        string clientCompressionSc = client.Ascii();
         _ = client.Ascii(); // languages, both directions
         _ = client.Ascii();
         // first_kex_packet_follows: the client may already have sent a guessed exchange packet.
@@ -479,8 +479,8 @@ internal sealed class SshServerTransport : IDisposable
         string? cipherCs = Choose(clientCipherCs, Ciphers);
         string? cipherSc = Choose(clientCipherSc, Ciphers);
         // Both compression lists must contain "none", the only method supported.
-        string? compressionSc = Choose(clientServerCompression, ["none"]);
-        string? compressionCs = Choose(clientClientCompression, ["none"]);
+        string? compressionCs = Choose(clientCompressionCs, ["none"]);
+        string? compressionSc = Choose(clientCompressionSc, ["none"]);
         if (kex == null || hostKeyAlg == null || cipherCs == null || cipherSc == null
             || compressionSc == null || compressionCs == null)
         {
