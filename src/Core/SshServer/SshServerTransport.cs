@@ -9,7 +9,6 @@
  */
 using System.Buffers.Binary;
 using System.Security.Cryptography;
-using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Agreement;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Security;
@@ -316,12 +315,12 @@ internal sealed class SshServerTransport : IDisposable
         else
         {
             // The 16-byte tag follows the encrypted bytes and is not counted in the length.
-            var sealed_ = new byte[length + GcmCipher.TagSize];
-            await stream.ReadExactlyAsync(sealed_, cancellationToken).ConfigureAwait(false);
+            var sealedBody = new byte[length + GcmCipher.TagSize];
+            await stream.ReadExactlyAsync(sealedBody, cancellationToken).ConfigureAwait(false);
             body = new byte[length];
             // Decrypt advances the IV counter only on success. A failed tag ends the session
             // through the exception.
-            if (!cipherIn.Decrypt(header, sealed_.AsSpan(0, (int)length), sealed_.AsSpan((int)length), body))
+            if (!cipherIn.Decrypt(header, sealedBody.AsSpan(0, (int)length), sealedBody.AsSpan((int)length), body))
                 throw new SshServerException("Packet authentication failed");
         }
 
