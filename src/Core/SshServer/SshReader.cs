@@ -4,7 +4,6 @@
  * struct, it cannot outlive the span it reads.
  */
 using System.Buffers.Binary;
-using System.Numerics;
 using System.Text;
 
 namespace Daldevel.Protocols.Core.SshServer;

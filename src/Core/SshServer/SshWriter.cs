@@ -4,7 +4,6 @@
  * the buffer. Span, Memory and ToArray expose only the written part.
  */
 using System.Buffers.Binary;
-using System.Numerics;
 using System.Text;
 
 namespace Daldevel.Protocols.Core.SshServer;
