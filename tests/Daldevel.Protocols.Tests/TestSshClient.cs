@@ -153,9 +153,9 @@ internal sealed class TestSshClient : IDisposable
             await stream.ReadExactlyAsync(body, Token);
         else
         {
-            var sealed_ = new byte[length + 16];
-            await stream.ReadExactlyAsync(sealed_, Token);
-            aesIn.Decrypt(nonceIn, sealed_.AsSpan(0, length), sealed_.AsSpan(length), body, header);
+            var sealedBody = new byte[length + 16];
+            await stream.ReadExactlyAsync(sealedBody, Token);
+            aesIn.Decrypt(nonceIn, sealedBody.AsSpan(0, length), sealedBody.AsSpan(length), body, header);
             Next(nonceIn);
         }
         return body[1..(length - body[0])];
